@@ -305,10 +305,10 @@ namespace ValbeBex
             if(!Directory.Exists(source))return;
             Directory.CreateDirectory(destination);
             foreach(string folder in Directory.GetDirectories(source,"*",SearchOption.AllDirectories))
-                Directory.CreateDirectory(Path.Combine(destination,folder.Substring(source.Length).TrimStart('\\')));
+                Directory.CreateDirectory(Path.Combine(destination,folder.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar)));
             foreach(string file in Directory.GetFiles(source,"*",SearchOption.AllDirectories))
             {
-                string target=Path.Combine(destination,file.Substring(source.Length).TrimStart('\\'));
+                string target=Path.Combine(destination,file.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file,target,true);
             }
@@ -325,7 +325,7 @@ namespace ValbeBex
             {
                 // Uses the same prefix cut as MergeDirectory; backslashes become '/' because ZIP
                 // entry names use forward slashes. Empty folders produce no entries.
-                string relative=file.Substring(source.Length).TrimStart('\\');
+                string relative=file.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar);
                 archive.CreateEntryFromFile(file,root+"/"+relative.Replace('\\','/'),CompressionLevel.Optimal);
             }
         }

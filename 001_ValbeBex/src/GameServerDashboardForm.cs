@@ -284,7 +284,7 @@ public static GameLaunchConfig LoadLaunchConfig(string folder)
  try{string file=ConfigFile(folder);if(File.Exists(file)){using(FileStream s=File.OpenRead(file)){GameLaunchConfig cfg=(GameLaunchConfig)new XmlSerializer(typeof(GameLaunchConfig)).Deserialize(s);GamePortDefaults.Apply(folder,cfg);return cfg;}}
   // The detected absolute path is made relative to the folder, e.g. C:\srv\a\bin\Server.exe in
   // folder C:\srv\a becomes "bin\Server.exe".
-  string detected=DetectLaunchFile(folder);GameLaunchConfig result=new GameLaunchConfig{Executable=detected==null?"":detected.Substring(folder.Length).TrimStart('\\')};GamePortDefaults.Apply(folder,result);return result;
+  string detected=DetectLaunchFile(folder);GameLaunchConfig result=new GameLaunchConfig{Executable=detected==null?"":detected.Substring(folder.Length).TrimStart(Path.DirectorySeparatorChar)};GamePortDefaults.Apply(folder,result);return result;
  }catch{return new GameLaunchConfig();}
 }
 public static void SaveLaunchConfig(string folder,GameLaunchConfig config)

@@ -166,15 +166,16 @@ namespace ValbeBex
             AddSidebarButton(sidebar, "↕  FTP-DATEITRANSFER", 615, ShowFtpTransfer);
             AddSidebarButton(sidebar, "●  SUPPORT / LIZENZ", 660, ShowCopyright);
             AddSidebarButton(sidebar, "♛  ADMIN-BEREICH", 705, ShowAdminArea);
+            AddSidebarButton(sidebar, "◧  DASHBOARD", 750, ShowGameDashboard);
 
             Label languageLabel = new Label();
             languageLabel.Text = "Sprache";
             languageLabel.ForeColor = Muted;
-            languageLabel.Location = new Point(22, 753);
+            languageLabel.Location = new Point(22, 798);
             languageLabel.AutoSize = true;
             sidebar.Controls.Add(languageLabel);
             ComboBox languageBox = new ComboBox();
-            languageBox.Location = new Point(22, 775);
+            languageBox.Location = new Point(22, 820);
             languageBox.Size = new Size(178, 27);
             languageBox.DropDownStyle = ComboBoxStyle.DropDownList;
             languageBox.Items.AddRange(new object[] { "Deutsch", "English", "Français", "Español", "Italiano" });
@@ -198,7 +199,7 @@ namespace ValbeBex
             version.Text = "VELDETO\nSERVER MANAGER\nVersion 3.0.0 · " + license.Edition + "\n© 2026 VeldeTo";
             version.Font = new Font("Segoe UI", 8.5F, FontStyle.Bold);
             version.ForeColor = Muted;
-            version.Location = new Point(22, 815);
+            version.Location = new Point(22, 860);
             version.Size = new Size(185, 70);
             version.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             version.AutoSize = false;
@@ -705,7 +706,7 @@ namespace ValbeBex
 
         /// <summary>
         /// The name comes from `selectedInstanceName` or else the selected list row, and is
-        /// resolved under the server root. The prefix check with a trailing backslash accepts only
+        /// resolved under the server root. The prefix check with a trailing separator accepts only
         /// folders strictly inside the root. Example: with a root of `C:\Servers`, the name
         /// `..\Other` resolves to `C:\Other` and is rejected, and so is the sibling `C:\Servers2`.
         /// A rejected or missing folder also clears the selection.
@@ -720,7 +721,7 @@ namespace ValbeBex
             }
             string root = Path.GetFullPath(AppPaths.ServerRoot);
             string folder = Path.GetFullPath(Path.Combine(AppPaths.ServerRoot, name));
-            if (!folder.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase) || !Directory.Exists(folder)) {
+            if (!folder.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(folder)) {
                 selectedInstanceName = null;
                 MessageBox.Show("Der ausgewählte Gameserver wurde nicht gefunden.");
                 return null;
@@ -854,10 +855,10 @@ namespace ValbeBex
                             // Entry names are paths relative to the server folder. Example: with
                             // `ServerPath` `D:\srv`, the file `D:\srv\world\level.dat` becomes
                             // `world\level.dat`.
-                            string relative = file.Substring(config.ServerPath.Length).TrimStart('\\');
-                            string normalized = file.ToLowerInvariant();
-                            // Matching runs on the lower-cased full path with a backslash on both
-                            // sides. Any folder segment with one of these names excludes
+                            string relative = file.Substring(config.ServerPath.Length).TrimStart(Path.DirectorySeparatorChar);
+                            string normalized = file.Replace(Path.DirectorySeparatorChar, '\\').ToLowerInvariant();
+                            // Matching runs on the lower-cased full path, its separators written
+                            // as backslashes, with a backslash on both sides. Any folder segment with one of these names excludes
                             // everything under it, at any depth, and so do `session.lock` files.
                             bool excluded = new[] { "\\cache\\", "\\logs\\", "\\runtime\\", "\\libraries\\", "\\backups\\", "\\.manager-backups\\" }.Any(x => normalized.Contains(x));
                             if (excluded || Path.GetFileName(file).Equals("session.lock", StringComparison.OrdinalIgnoreCase)) continue;

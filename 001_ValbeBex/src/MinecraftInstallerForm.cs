@@ -89,13 +89,13 @@ namespace ValbeBex
                             // Auto mode reads the project document and takes the first version of
                             // the first group in its versions map; a missing key or empty group
                             // throws and lands in the catch below.
-                            var projects=json.Deserialize<System.Collections.Generic.Dictionary<string,object>>(client.DownloadString("https://fill.papermc.io/v3/projects/paper"));
+                            var projects=json.Deserialize<System.Collections.Generic.Dictionary<string,object>>(client.DownloadString(Environment.GetEnvironmentVariable("VELDETO_PAPER_API")??"https://fill.papermc.io/v3/projects/paper"));
                             var versions=(System.Collections.Generic.Dictionary<string,object>)projects["versions"];
                             var firstGroup=System.Linq.Enumerable.First(versions);
                             var firstGroupVersions=(System.Collections.ArrayList)firstGroup.Value;
                             version=Convert.ToString(firstGroupVersions[0]);
                         }
-                        string buildsText=client.DownloadString("https://fill.papermc.io/v3/projects/paper/versions/"+Uri.EscapeDataString(version)+"/builds");
+                        string buildsText=client.DownloadString((Environment.GetEnvironmentVariable("VELDETO_PAPER_API")??"https://fill.papermc.io/v3/projects/paper")+"/versions/"+Uri.EscapeDataString(version)+"/builds");
                         object buildsObject=json.DeserializeObject(buildsText);
                         System.Collections.IEnumerable builds=(System.Collections.IEnumerable)buildsObject;
                         string downloadUrl=null;

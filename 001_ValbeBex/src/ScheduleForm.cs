@@ -62,11 +62,11 @@ namespace ValbeBex
 
             // Entries are folder names only, sorted by name. The handlers join each one back onto
             // the server root.
-            foreach(String folder in Directory
+            foreach(String serverFolder in Directory
                 .GetDirectories(AppPaths.ServerRoot)
                 .OrderBy(path=>Path.GetFileName(path)))
             {
-                serverBox.Items.Add(Path.GetFileName(folder));
+                serverBox.Items.Add(Path.GetFileName(serverFolder));
             }
 
             if(serverBox.Items.Count>0)

@@ -31,11 +31,12 @@ namespace ValbeBex
                 {
                     foreach(String file in Directory.GetFiles(folder,"*",SearchOption.AllDirectories))
                     {
-                        // The leading backslash lets top-level folders match too. Example: the
+                        // The marker has its separators written as backslashes, and the leading
+                        // backslash lets top-level folders match too. Example: the
                         // entry "logs\latest.log" becomes "\logs\latest.log", which contains
                         // "\logs\" and is skipped. Skipping "\backups\" keeps older zips, and the
                         // one being written, out of the archive.
-                        String entry=file.Substring(folder.Length).TrimStart(Path.DirectorySeparatorChar),marker=("\\"+entry).ToLowerInvariant();
+                        String entry=file.Substring(folder.Length).TrimStart(Path.DirectorySeparatorChar),marker=("\\"+entry.Replace(Path.DirectorySeparatorChar,'\\')).ToLowerInvariant();
                         if(marker.Contains("\\logs\\")||marker.Contains("\\cache\\")||marker.Contains("\\runtime\\")||marker.Contains("\\backups\\")||Path.GetFileName(file).Equals("session.lock",StringComparison.OrdinalIgnoreCase))continue;
                         try
                         {

@@ -262,7 +262,7 @@ namespace ValbeBex
             // relative path. For example, target "D:\Server\rust" and
             // "D:\Server\rust\RustDedicated.exe" give "\RustDedicated.exe", trimmed to
             // "RustDedicated.exe".
-            string relative=executable.Substring(target.Length).TrimStart('\\');
+            string relative=executable.Substring(target.Length).TrimStart(Path.DirectorySeparatorChar);
             GameLaunchConfig config=GameServerDashboardForm.LoadLaunchConfig(target);
             // Port defaults are applied first so config.Port is known before the {PORT}
             // placeholder is replaced. If the port stays 0, the placeholder remains in the
@@ -423,7 +423,7 @@ namespace ValbeBex
             await System.Threading.Tasks.Task.Run(new Action(delegate
             {
                 // The archive is saved into the target folder and deleted after extraction.
-                using(System.Net.WebClient client=new System.Net.WebClient())client.DownloadFile("https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip",zip);
+                using(System.Net.WebClient client=new System.Net.WebClient())client.DownloadFile(Environment.GetEnvironmentVariable("VELDETO_STEAMCMD_ZIP")??"https://steamcdn-a.akamaihd.net/client/installer/steamcmd.zip",zip);
                 System.IO.Compression.ZipFile.ExtractToDirectory(zip,folder);File.Delete(zip);
             }));
             // Confirms that the archive really contained the executable at the expected path
@@ -489,7 +489,7 @@ namespace ValbeBex
             foreach(SteamGame game in games.Where(delegate(SteamGame x){return x.StoreAppId>0;}).GroupBy(delegate(SteamGame x){return x.StoreAppId;}).Select(delegate(IGrouping<int,SteamGame> x){return x.First();}))
             {
                 try{
-                string url="https://cdn.cloudflare.steamstatic.com/steam/apps/"+game.StoreAppId+"/header.jpg";
+                string url=(Environment.GetEnvironmentVariable("VELDETO_STEAM_COVERS")??"https://cdn.cloudflare.steamstatic.com/steam/apps/")+game.StoreAppId+"/header.jpg";
                 byte[] data;using(System.Net.WebClient client=new System.Net.WebClient())data=client.DownloadData(url);
                 using(MemoryStream stream=new MemoryStream(data))using(Image source=Image.FromStream(stream))
                 {
@@ -524,7 +524,7 @@ namespace ValbeBex
                     using(System.Net.WebClient client=new System.Net.WebClient())
                     {
                         client.Encoding=System.Text.Encoding.UTF8;
-                        string json=client.DownloadString("https://store.steampowered.com/api/appdetails?appids="+game.StoreAppId);
+                        string json=client.DownloadString((Environment.GetEnvironmentVariable("VELDETO_STEAM_STORE_API")??"https://store.steampowered.com/api/appdetails?appids=")+game.StoreAppId);
                         Dictionary<string,object> data=serializer.Deserialize<Dictionary<string,object>>(json);
                         if(data.ContainsKey(game.StoreAppId.ToString()))matched++;
                     }

@@ -76,13 +76,13 @@ namespace ValbeBex
             {
                 d.InitialDirectory = folder; d.Filter = "Startdateien|*.exe;*.bat;*.cmd;*.ps1;*.jar|Alle Dateien|*.*";
                 if (d.ShowDialog(this) != DialogResult.OK) return;
-                // The trailing backslash stops a sibling folder from passing the prefix test: for
+                // The trailing separator stops a sibling folder from passing the prefix test: for
                 // folder C:\S\Game, the file C:\S\Game2\a.exe does not start with "C:\S\Game\".
-                string full = Path.GetFullPath(d.FileName), root = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+                string full = Path.GetFullPath(d.FileName), root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) { MessageBox.Show("Die Startdatei muss im Gameserverordner liegen."); return; }
                 // Stores the path relative to the server folder: folder "C:\S\Game" with file
                 // "C:\S\Game\bin\srv.exe" gives "bin\srv.exe".
-                executableBox.Text = full.Substring(folder.Length).TrimStart('\\');
+                executableBox.Text = full.Substring(folder.Length).TrimStart(Path.DirectorySeparatorChar);
             }
         }
         /// <summary>
@@ -92,9 +92,9 @@ namespace ValbeBex
         /// </summary>
         private void Save()
         {
-            string exe = executableBox.Text.Trim(), full = Path.GetFullPath(Path.Combine(folder, exe)), root = Path.GetFullPath(folder).TrimEnd('\\') + "\\";
+            string exe = executableBox.Text.Trim(), full = Path.GetFullPath(Path.Combine(folder, exe)), root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !File.Exists(full)) { MessageBox.Show("Bitte eine gültige Startdatei im Gameserverordner auswählen."); return; }
-            Result = new GameLaunchConfig { Executable = full.Substring(folder.Length).TrimStart('\\'), Arguments = argumentsBox.Text.Trim(), Port = (int)portBox.Value, Protocol = Convert.ToString(protocolBox.SelectedItem), AdditionalPorts = (int)portBox.Value == originalPort ? originalAdditionalPorts : "" };
+            Result = new GameLaunchConfig { Executable = full.Substring(folder.Length).TrimStart(Path.DirectorySeparatorChar), Arguments = argumentsBox.Text.Trim(), Port = (int)portBox.Value, Protocol = Convert.ToString(protocolBox.SelectedItem), AdditionalPorts = (int)portBox.Value == originalPort ? originalAdditionalPorts : "" };
             // The firewall step runs only when the box is ticked and a real port (above 0) is set,
             // and even then only after the user confirms.
             if (firewallBox.Checked && Result.Port > 0)
@@ -247,7 +247,7 @@ namespace ValbeBex
             {
                 // The list shows paths relative to the server folder; OpenSelectedFile rebuilds
                 // the full path from them.
-                fileList.Items.Add(file.Substring(selectedServer.Length).TrimStart('\\'));
+                fileList.Items.Add(file.Substring(selectedServer.Length).TrimStart(Path.DirectorySeparatorChar));
             }
             status.Text = fileList.Items.Count + " bearbeitbare Konfigurationsdateien gefunden.";
         }
@@ -260,7 +260,7 @@ namespace ValbeBex
                 // responsive.
                 if (info.Length > 2 * 1024 * 1024) return false;
                 // Hides this tool's own backups, so older copies never show up as files to edit.
-                if (file.IndexOf("\\.manager-backups\\", StringComparison.OrdinalIgnoreCase) >= 0) return false;
+                if (file.Replace(Path.DirectorySeparatorChar, '\\').IndexOf("\\.manager-backups\\", StringComparison.OrdinalIgnoreCase) >= 0) return false;
                 return AllowedExtensions.Contains(info.Extension.ToLowerInvariant());
             }
             catch { return false; }
@@ -271,7 +271,7 @@ namespace ValbeBex
             // The list entry is combined with the server folder and checked against it again, and
             // the method returns silently if the file has since vanished.
             string file = Path.GetFullPath(Path.Combine(selectedServer, fileList.SelectedItem.ToString()));
-            string root = Path.GetFullPath(selectedServer).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(selectedServer).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!file.StartsWith(root, StringComparison.OrdinalIgnoreCase) || !File.Exists(file)) return;
             try
             {
@@ -294,7 +294,7 @@ namespace ValbeBex
             try
             {
                 string backupRoot = Path.Combine(selectedServer, ".manager-backups");
-                string relative = selectedFile.Substring(selectedServer.Length).TrimStart('\\');
+                string relative = selectedFile.Substring(selectedServer.Length).TrimStart(Path.DirectorySeparatorChar);
                 // The backup mirrors the file's relative path under a per-save timestamp folder;
                 // for example, cfg\server.ini goes to
                 // .manager-backups\<yyyy-MM-dd_HH-mm-ss>\cfg\server.ini.

@@ -85,11 +85,11 @@ namespace DravaRel {
    using(SHA256 sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(raw))).Replace("-","").Substring(0,24);
   }
   /// <summary>
-  /// The root ends in a backslash so that a sibling folder sharing the target's name as a prefix
+  /// The root ends in a separator so that a sibling folder sharing the target's name as a prefix
   /// does not pass the StartsWith check. An entry with an empty Name is a directory entry and only
   /// creates its folder.
   /// </summary>
-  static void ExtractPayload(string target){using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("ManagerPayload"))using(ZipArchive archive=new ZipArchive(s,ZipArchiveMode.Read)){string root=Path.GetFullPath(target).TrimEnd('\\')+"\\";foreach(ZipArchiveEntry entry in archive.Entries){string destination=Path.GetFullPath(Path.Combine(target,entry.FullName));if(!destination.StartsWith(root,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("Ungültiger Paketpfad.");if(String.IsNullOrEmpty(entry.Name)){Directory.CreateDirectory(destination);continue;}Directory.CreateDirectory(Path.GetDirectoryName(destination));using(Stream i=entry.Open()){using(FileStream o=File.Create(destination))i.CopyTo(o);}}}}
+  static void ExtractPayload(string target){using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("ManagerPayload"))using(ZipArchive archive=new ZipArchive(s,ZipArchiveMode.Read)){string root=Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;foreach(ZipArchiveEntry entry in archive.Entries){string destination=Path.GetFullPath(Path.Combine(target,entry.FullName));if(!destination.StartsWith(root,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("Ungültiger Paketpfad.");if(String.IsNullOrEmpty(entry.Name)){Directory.CreateDirectory(destination);continue;}Directory.CreateDirectory(Path.GetDirectoryName(destination));using(Stream i=entry.Open()){using(FileStream o=File.Create(destination))i.CopyTo(o);}}}}
   /// <summary>
   /// Spaces are encoded as %20 so that the file URI stays one unbroken URL value in the shortcut
   /// file.
