@@ -3,7 +3,7 @@
  * windows that the code under test opens, as a user would. Under Mono, message boxes and file
  * dialogs are Forms in Application.OpenForms, so a timer on the UI thread looks at the newest
  * modal form and takes the next queued answer: a DialogResult for a message box, a path for a
- * file or folder dialog, or a Func<Form,bool> for any other window. Every message box text is
+ * file or folder dialog, or an Action<Form> for any other window. Every message box text is
  * kept in Messages.
  */
 using System;
@@ -28,6 +28,7 @@ namespace VeldeTo.Tests
         static readonly Control marshal;
         static readonly Queue<object> answers = new Queue<object>();
         static readonly HashSet<Form> handled = new HashSet<Form>();
+        static readonly Dictionary<Form, DateTime> seen = new Dictionary<Form, DateTime>();
         public static readonly List<string> Messages = new List<string>();
 
         static Ui()
@@ -36,9 +37,10 @@ namespace VeldeTo.Tests
             Control created = null;
             var thread = new Thread(() =>
             {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 created = new Control(); created.CreateControl();
                 var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                timer.Tick += delegate { AnswerNewest(); };
+                timer.Tick += delegate { try { AnswerNewest(); } catch (Exception ex) { lock (answers) Messages.Add("Fehler im Testhelfer: " + ex); } };
                 timer.Start();
                 ready.Set();
                 Application.Run();
@@ -79,12 +81,12 @@ namespace VeldeTo.Tests
         /// <summary>
         /// Waits, with the UI thread free, until the condition holds.
         /// </summary>
-        public static async Task Until(Func<bool> condition, int seconds = 30)
+        public static async Task Until(Func<bool> condition, int seconds = 30, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                if (watch.Elapsed.TotalSeconds > seconds) throw new TimeoutException("Bedingung nicht erfüllt; Meldungen: " + string.Join(" | ", Messages));
+                if (watch.Elapsed.TotalSeconds > seconds) throw new TimeoutException("Bedingung in Zeile " + line + " nicht erfüllt; Meldungen: " + string.Join(" | ", Messages));
                 await Task.Delay(100);
             }
         }
@@ -104,7 +106,8 @@ namespace VeldeTo.Tests
 
         public static TField Field<TField>(object owner, string name)
         {
-            return (TField)owner.GetType().GetField(name, Private).GetValue(owner);
+            for (Type type = owner.GetType(); ; type = type.BaseType)
+                if (type.GetField(name, Private) is FieldInfo field) return (TField)field.GetValue(owner);
         }
 
         public static object Call(object owner, string name, params object[] args)
@@ -113,14 +116,45 @@ namespace VeldeTo.Tests
             return type.GetMethod(name, Private | BindingFlags.Static | BindingFlags.Public).Invoke(owner is Type ? null : owner, args);
         }
 
+        /// <summary>
+        /// Clicks a control through its own Click handlers, later, on the UI thread; a modal
+        /// window it opens then runs while the test goes on.
+        /// </summary>
+        public static void Click(Control control) => Click(() => control);
+
+        /// <summary>
+        /// Looks the control up when it is clicked, for controls that are rebuilt meanwhile.
+        /// </summary>
+        public static void Click(Func<Control> control)
+        {
+            marshal.BeginInvoke((MethodInvoker)delegate { typeof(Control).GetMethod("OnClick", Private).Invoke(control(), new object[] { EventArgs.Empty }); });
+        }
+
+        /// <summary>
+        /// Waits until a window of the type is open and returns it.
+        /// </summary>
+        public static async Task<T> Opened<T>(int seconds = 30) where T : Form
+        {
+            await Until(() => Application.OpenForms.OfType<T>().Any(f => f.Visible), seconds);
+            return Application.OpenForms.OfType<T>().Last();
+        }
+
         static void AnswerNewest()
         {
             Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
             if (form == null || handled.Contains(form)) return;
-            handled.Add(form);
-            object reply;
-            lock (answers) reply = answers.Count > 0 ? answers.Dequeue() : null;
             Type type = form.GetType();
+            // A file dialog is answered once it has finished reading its folder.
+            if (!seen.ContainsKey(form)) seen[form] = DateTime.Now;
+            if (type.Name == "DialogForm" && DateTime.Now - seen[form] < TimeSpan.FromSeconds(0.5)) return;
+            object reply;
+            lock (answers)
+            {
+                // The program's own windows are left to the test unless a handler is queued.
+                if (type.Name != "MessageBoxForm" && type.Name != "DialogForm" && !(answers.Count > 0 && answers.Peek() is Action<Form>)) return;
+                reply = answers.Count > 0 ? answers.Dequeue() : null;
+            }
+            handled.Add(form);
             if (type.Name == "MessageBoxForm")
             {
                 lock (answers) Messages.Add((string)type.GetField("msgbox_text", Private).GetValue(form));
@@ -139,8 +173,7 @@ namespace VeldeTo.Tests
                 Field<ComboBox>(owner, "fileNameComboBox").Text = path;
                 form.BeginInvoke((MethodInvoker)delegate { typeof(FileDialog).GetMethod("OnClickOpenSaveButton", Private).Invoke(owner, new object[] { null, EventArgs.Empty }); });
             }
-            else if (reply is Func<Form, bool> handler) { if (!handler(form)) handled.Remove(form); }
-            else form.DialogResult = DialogResult.Cancel;
+            else ((Action<Form>)reply)(form);
         }
     }
 
@@ -160,7 +193,45 @@ namespace VeldeTo.Tests
 
         public virtual void Dispose()
         {
-            Ui.Run(() => { foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose(); });
+            Ui.Answer();
+            Ui.Run(() => { foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToArray()) { form.Close(); form.Dispose(); } });
+        }
+
+        /// <summary>
+        /// Opens the main window as the program does once the licence check has passed.
+        /// </summary>
+        protected static ValbeBex.MainForm OpenMain()
+        {
+            ValbeBex.MainForm form = null;
+            Ui.Run(() => { form = new ValbeBex.MainForm(); form.Show(); });
+            return form;
+        }
+
+        protected static Button Sidebar(Form form, string text) => Ui.Find<Button>(form, text);
+
+        /// <summary>
+        /// A button on the main window's card of the instance; cards are rebuilt as their values
+        /// change, so it is looked up anew each time.
+        /// </summary>
+        protected static Button CardButton(Form form, string instance, string text)
+        {
+            var cards = Ui.Field<FlowLayoutPanel>(form, "instanceCards");
+            var card = cards.Controls.Cast<Control>().First(c => c.Controls.Cast<Control>().Any(l => l is Label && l.Text == instance));
+            return Ui.Find<Button>(card, text);
+        }
+
+        /// <summary>
+        /// Puts a program of this name in front of the stand-ins on PATH that notes each call's
+        /// first argument in the returned file and hands on to the stand-in.
+        /// </summary>
+        protected static string Record(string program)
+        {
+            string folder = Temp("record-" + program), log = Path.Combine(folder, program + ".log");
+            string standIn = Environment.GetEnvironmentVariable("PATH").Split(':').Select(p => Path.Combine(p, program)).First(File.Exists);
+            Executable(Path.Combine(folder, program), "#!/bin/sh\necho \"$1\" >> '" + log + "'\nexec '" + standIn + "' \"$@\"\n");
+            Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+            File.WriteAllText(log, "");
+            return log;
         }
 
         /// <summary>
@@ -177,6 +248,37 @@ namespace VeldeTo.Tests
                 File.WriteAllText(path, file);
             }
             return folder;
+        }
+
+        /// <summary>
+        /// Writes a file with the run bit, such as a game server's stand-in script.
+        /// </summary>
+        protected static string Executable(string path, string content)
+        {
+            File.WriteAllText(path, content);
+            Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+            return path;
+        }
+
+        /// <summary>
+        /// Runs a built program of this solution under Mono and returns its exit code and output.
+        /// </summary>
+        protected static (int Code, string Output) Mono(string program, params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program) + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (process.ExitCode, (output + error.Result).Trim());
+            }
+        }
+
+        protected static void Kill(int pid)
+        {
+            if (ValbeBex.GameServerDashboardForm.IsPidRunning(pid)) Process.Start("taskkill.exe", "/PID " + pid + " /T /F").WaitForExit();
         }
 
         protected static string Temp(string name)
