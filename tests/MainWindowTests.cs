@@ -16,17 +16,6 @@ namespace VeldeTo.Tests
     {
         static string Text(Control root) => string.Join("|", Ui.All(root).Select(c => c.Text));
 
-        /// <summary>
-        /// An instance whose start.bat runs a game server stand-in that prints its arguments.
-        /// </summary>
-        static string GameInstance(string name)
-        {
-            string folder = Instance(name);
-            File.WriteAllText(Path.Combine(folder, "start.bat"), "@echo off\r\necho Starte Testserver\r\n\"server.exe\" -batchmode\r\n");
-            Executable(Path.Combine(folder, "server.exe"), "#!/bin/sh\necho \"Server läuft: $*\"\nexec sleep 600\n");
-            return folder;
-        }
-
         [Fact]
         public void CardsFilterHostStripAndSections()
         {

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Net;
@@ -44,6 +46,40 @@ namespace VeldeTo.Tests
             Assert.Equal(HttpStatusCode.Forbidden, Get(root + "api?action=command&value=say%20hi&token=falsch").Item1);
             Assert.Equal(before, Ui.Get(() => Ui.Field<RichTextBox>(form, "console").Text));
             Assert.Empty(Ui.Messages);
+        }
+
+        [Fact]
+        public void JavaServerStartsTakesCommandsBacksUpRestartsAndStopsOverTheApiAndTheWindow()
+        {
+            int port = FreePort();
+            string server = Temp("java-server"), backups = Temp("backups");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "build", "minecraft-server.jar"), Path.Combine(server, "paper.jar"));
+            string java = Environment.GetEnvironmentVariable("PATH").Split(':').Select(p => Path.Combine(p, "java")).First(File.Exists);
+            ConfigStore.Save(new ManagerConfig { ServerName = "Testwelt", ServerPath = server, JavaPath = java, MinMemory = "64M", MaxMemory = "256M", BackupPath = backups, RemoteWebEnabled = true, RemoteWebPort = port, RemoteWebToken = Token });
+            var form = OpenMain();
+            var console = Ui.Field<RichTextBox>(form, "console");
+            Func<string, string> api = action => Get("http://127.0.0.1:" + port + "/api?token=" + Token + "&action=" + action).Item2;
+            Func<string, int> count = text => Ui.Get(() => console.Lines.Count(l => l.Contains(text)));
+            Action<Func<bool>> until = condition => { for (int i = 0; i < 300 && !condition(); i++) System.Threading.Thread.Sleep(100); Assert.True(condition()); };
+
+            Assert.Equal("{\"ok\":true}", api("start"));
+            until(() => count("Done (") == 1);
+            Assert.Contains("\"running\":true", api("status"));
+            Assert.Equal("{\"ok\":true}", api("command&value=say%20hallo"));
+            until(() => count("Command: say hallo") == 1);
+            Ui.Run(() => { Ui.Field<TextBox>(form, "commandBox").Text = "list"; Ui.Find<Button>(form, "SENDEN").PerformClick(); });
+            until(() => count("Command: list") == 1);
+            Assert.Equal(1, count("> list"));
+
+            Ui.Answer(DialogResult.OK);
+            api("backup");
+            until(() => Ui.Messages.Count == 1);
+            Assert.Single(Directory.GetFiles(backups, "Testwelt-MANAGER-*.zip"));
+            api("restart");
+            until(() => count("Done (") == 2);
+            api("stop");
+            until(() => api("status").Contains("\"running\":false"));
+            Assert.Equal(2, count("Stopping the server"));
         }
 
         [Fact]

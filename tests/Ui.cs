@@ -2,9 +2,9 @@
  * Test helper: runs test code on one shared UI thread with a message loop and answers the modal
  * windows that the code under test opens, as a user would. Under Mono, message boxes and file
  * dialogs are Forms in Application.OpenForms, so a timer on the UI thread looks at the newest
- * modal form and takes the next queued answer: a DialogResult for a message box, a path for a
- * file or folder dialog, or an Action<Form> for any other window. Every message box text is
- * kept in Messages.
+ * modal form and takes the next queued answer: a DialogResult for a message box (else OK), a
+ * path for a file or folder dialog (else Cancel). The program's own windows are left to the test.
+ * Every message box text is kept in Messages.
  */
 using System;
 using System.Collections.Generic;
@@ -38,6 +38,8 @@ namespace VeldeTo.Tests
             var thread = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                // Mono's file dialogs start on the desktop folder and complain when it is missing.
+                Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
                 created = new Control(); created.CreateControl();
                 var timer = new System.Windows.Forms.Timer { Interval = 100 };
                 timer.Tick += delegate { try { AnswerNewest(); } catch (Exception ex) { lock (answers) Messages.Add("Fehler im Testhelfer: " + ex); } };
@@ -142,7 +144,8 @@ namespace VeldeTo.Tests
         static void AnswerNewest()
         {
             Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
-            if (form == null || handled.Contains(form)) return;
+            // The program's own windows are left to the test.
+            if (form == null || handled.Contains(form) || (form.GetType().Name != "MessageBoxForm" && form.GetType().Name != "DialogForm")) return;
             Type type = form.GetType();
             // A file dialog is answered once it has finished reading its folder.
             if (!seen.ContainsKey(form)) seen[form] = DateTime.Now;
@@ -150,9 +153,9 @@ namespace VeldeTo.Tests
             object reply;
             lock (answers)
             {
-                // The program's own windows are left to the test unless a handler is queued.
-                if (type.Name != "MessageBoxForm" && type.Name != "DialogForm" && !(answers.Count > 0 && answers.Peek() is Action<Form>)) return;
-                reply = answers.Count > 0 ? answers.Dequeue() : null;
+                // A message box takes only a queued DialogResult, a file dialog only a queued path.
+                object next = answers.Count > 0 ? answers.Peek() : null;
+                reply = (type.Name == "MessageBoxForm" ? next is DialogResult : next is string) ? answers.Dequeue() : null;
             }
             handled.Add(form);
             if (type.Name == "MessageBoxForm")
@@ -173,7 +176,6 @@ namespace VeldeTo.Tests
                 Field<ComboBox>(owner, "fileNameComboBox").Text = path;
                 form.BeginInvoke((MethodInvoker)delegate { typeof(FileDialog).GetMethod("OnClickOpenSaveButton", Private).Invoke(owner, new object[] { null, EventArgs.Empty }); });
             }
-            else ((Action<Form>)reply)(form);
         }
     }
 
@@ -184,10 +186,10 @@ namespace VeldeTo.Tests
     {
         protected ManagerTest()
         {
-            foreach (var folder in new[] { ValbeBex.AppPaths.ServerRoot, ValbeBex.AppPaths.ScheduleRoot })
-                if (Directory.Exists(folder)) Directory.Delete(folder, true);
-            foreach (var file in new[] { ValbeBex.ConfigStore.ConfigFile, ValbeBex.LicenseManager.LicenseFile })
-                if (File.Exists(file)) File.Delete(file);
+            foreach (var folder in new[] { "Server", "Schedules", "SteamCMD", "steam-covers", "Uninstall-Backups", "Import-Backups" })
+                if (Directory.Exists(Path.Combine(ValbeBex.AppPaths.ManagerDirectory, folder))) Directory.Delete(Path.Combine(ValbeBex.AppPaths.ManagerDirectory, folder), true);
+            foreach (var file in new[] { "manager-config.xml", "license.xml", "steam-catalog-cache.json" })
+                File.Delete(Path.Combine(ValbeBex.AppPaths.ManagerDirectory, file));
             ValbeBex.Localization.CurrentLanguage = "Deutsch";
         }
 
@@ -251,6 +253,17 @@ namespace VeldeTo.Tests
         }
 
         /// <summary>
+        /// An instance whose start.bat runs a game server stand-in that prints its arguments.
+        /// </summary>
+        protected static string GameInstance(string name)
+        {
+            string folder = Instance(name);
+            File.WriteAllText(Path.Combine(folder, "start.bat"), "@echo off\r\necho Starte Testserver\r\n\"server.exe\" -batchmode\r\n");
+            Executable(Path.Combine(folder, "server.exe"), "#!/bin/sh\necho \"Server läuft: $*\"\nexec sleep 600\n");
+            return folder;
+        }
+
+        /// <summary>
         /// Writes a file with the run bit, such as a game server's stand-in script.
         /// </summary>
         protected static string Executable(string path, string content)
@@ -261,7 +274,8 @@ namespace VeldeTo.Tests
         }
 
         /// <summary>
-        /// Runs a built program of this solution under Mono and returns its exit code and output.
+        /// Runs a built program of this solution under Mono and returns its exit code and standard
+        /// output.
         /// </summary>
         protected static (int Code, string Output) Mono(string program, params string[] args)
         {
@@ -269,10 +283,10 @@ namespace VeldeTo.Tests
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var process = Process.Start(info))
             {
-                var error = process.StandardError.ReadToEndAsync();
+                process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                return (process.ExitCode, (output + error.Result).Trim());
+                return (process.ExitCode, output.Trim());
             }
         }
 
