@@ -52,7 +52,7 @@ namespace VeldeTo.Tests
         }
 
         [Fact]
-        public void SteamInstallDownloadsSteamCmdRunsItAndWritesTheStartFile()
+        public void SteamInstallDownloadsSteamCmdRunsItAndWritesAWorkingStartFile()
         {
             var catalog = OpenCatalog("Rust");
             string target = Path.Combine(AppPaths.ServerRoot, "rust");
@@ -74,6 +74,16 @@ namespace VeldeTo.Tests
             Assert.Contains("\"RustDedicated.exe\" -batchmode +server.port 28015\r\n", File.ReadAllText(Path.Combine(target, "start-manager.bat")));
             var config = GameServerDashboardForm.LoadLaunchConfig(target);
             Assert.Equal(("start-manager.bat", "", 28015, "UDP"), (config.Executable, config.Arguments, config.Port, config.Protocol));
+
+            var form = OpenMain();
+            var console = Ui.Field<RichTextBox>(form, "console");
+            Ui.Run(async () =>
+            {
+                Ui.Click(() => CardButton(form, "rust", "START"));
+                await Ui.Until(() => console.Text.Contains("[rust] Rust Dedicated Server (Stand-in) gestartet: -batchmode +server.port 28015"));
+                Assert.Equal("[rust] Starte Gameserver (Steam App-ID 258550)...", console.Lines[1]);
+            });
+            Kill(GameServerDashboardForm.ReadPid(target));
         }
 
         [Fact]
