@@ -62,8 +62,6 @@ namespace VeldeTo.Tests
             lock (answers) { answers.Clear(); foreach (var reply in replies) answers.Enqueue(reply); Messages.Clear(); }
         }
 
-        public static int Pending { get { lock (answers) return answers.Count; } }
-
         public static void Run(Action body, int seconds = 60) => Run(() => { body(); return Task.FromResult(0); }, seconds);
 
         public static void Run(Func<Task> body, int seconds = 60)

@@ -858,8 +858,9 @@ namespace ValbeBex
                             string relative = file.Substring(config.ServerPath.Length).TrimStart(Path.DirectorySeparatorChar);
                             string normalized = file.Replace(Path.DirectorySeparatorChar, '\\').ToLowerInvariant();
                             // Matching runs on the lower-cased full path, its separators written
-                            // as backslashes, with a backslash on both sides. Any folder segment with one of these names excludes
-                            // everything under it, at any depth, and so do `session.lock` files.
+                            // as backslashes, with a backslash on both sides. Any folder segment
+                            // with one of these names excludes everything under it, at any depth,
+                            // and so do `session.lock` files.
                             bool excluded = new[] { "\\cache\\", "\\logs\\", "\\runtime\\", "\\libraries\\", "\\backups\\", "\\.manager-backups\\" }.Any(x => normalized.Contains(x));
                             if (excluded || Path.GetFileName(file).Equals("session.lock", StringComparison.OrdinalIgnoreCase)) continue;
                             try {
