@@ -41,13 +41,26 @@ namespace VeldeTo.Tests
                 Instance("valheim");
                 await Ui.Until(() => cards.Controls.Count == 3, 5);
 
+                // A section button is clicked where the user sees it: no other control covers its middle.
+                Func<Button, bool> onTop = b => b.Parent.GetChildAtPoint(new System.Drawing.Point(b.Left + 19, b.Top + 14)) == b;
                 var panel = cards.Parent;
-                Ui.Find<Button>(panel, "▲").PerformClick();
+                var collapseOverview = Ui.Find<Button>(panel, "▲");
+                collapseOverview.PerformClick();
                 Assert.Equal(55, panel.Width);
                 Assert.False(cards.Visible);
-                Ui.Find<Button>(panel, "▼").PerformClick();
+                Assert.True(panel.ClientRectangle.Contains(collapseOverview.Bounds));
+                Assert.True(onTop(collapseOverview));
+                collapseOverview.PerformClick();
                 Assert.True(panel.Width >= 420);
                 Assert.True(cards.Visible);
+
+                var console = Ui.Field<RichTextBox>(form, "console");
+                var collapseConsole = Ui.Find<Button>(console.Parent, "▼");
+                collapseConsole.PerformClick();
+                Assert.False(console.Visible);
+                Assert.True(onTop(collapseConsole));
+                collapseConsole.PerformClick();
+                Assert.True(console.Visible && Ui.Field<TextBox>(form, "commandBox").Visible && Ui.Find<Button>(console.Parent, "SENDEN").Visible);
             });
         }
 

@@ -344,6 +344,7 @@ namespace ValbeBex
             collapseOverview.Size = new Size(38, 28);
             collapseOverview.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             overviewPanel.Controls.Add(collapseOverview);
+            collapseOverview.BringToFront();
 
             Panel consolePanel = MakePanel(780, 165, 235, 460);
             consolePanel.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
@@ -356,6 +357,7 @@ namespace ValbeBex
             collapseConsole.Size = new Size(38, 28);
             collapseConsole.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             consolePanel.Controls.Add(collapseConsole);
+            collapseConsole.BringToFront();
 
             console = new RichTextBox();
             console.Location = new Point(18, 45); console.Size = new Size(199, 350);
@@ -436,20 +438,24 @@ namespace ValbeBex
                 resizeBar.Capture = false;
             };
 
-            // An overview wider than 60 collapses to the 55 px minimum and hides its contents.
-            // Otherwise it is restored to three fifths of the content width, but at least 420.
-            // Example: a width of 1015 restores to 609.
+            // An overview whose cards are shown collapses to the 55 px minimum and hides its
+            // contents; the button moves to x 9, inside the collapsed panel and in front of its
+            // title. Otherwise it is restored to three fifths of the content width, but at least
+            // 420, and the button goes back to 217 px left of the right edge, as at x 543 of the
+            // first 760. Example: a width of 1015 restores to 609.
             collapseOverview.Click += delegate {
-                bool shouldCollapse = overviewPanel.Width > 60;
+                bool shouldCollapse = instanceCards.Visible;
                 resizeSections(shouldCollapse ? 55 : Math.Max(420, content.ClientSize.Width * 3 / 5));
+                collapseOverview.Left = shouldCollapse ? 9 : overviewPanel.Width - 217;
                 embeddedCreateButton.Visible = instanceCards.Visible = !shouldCollapse;
                 collapseOverview.Text = shouldCollapse ? "▼" : "▲";
             };
-            // Collapsing the console asks for an overview width of the total minus 75, which
-            // `resizeSections` clamps to the total minus 195. Restoring uses the same three-fifths
-            // rule as the overview button.
+            // A console whose output is shown collapses: it asks for an overview width of the total
+            // minus 75, which `resizeSections` clamps to the total minus 195, and its button stays
+            // in front of the title it then overlaps. Otherwise it is restored by the same
+            // three-fifths rule as the overview button.
             collapseConsole.Click += delegate {
-                bool shouldCollapse = consolePanel.Width > 60;
+                bool shouldCollapse = console.Visible;
                 resizeSections(shouldCollapse ? content.ClientSize.Width - 75 : Math.Max(420, content.ClientSize.Width * 3 / 5));
                 console.Visible = commandBox.Visible = sendButton.Visible = !shouldCollapse;
                 collapseConsole.Text = shouldCollapse ? "▲" : "▼";
