@@ -42,7 +42,7 @@ namespace VeldeTo.Tests
                 await Ui.Until(() => cards.Controls.Count == 3, 5);
 
                 // A section button is clicked where the user sees it: no other control covers its middle.
-                Func<Button, bool> onTop = b => b.Parent.GetChildAtPoint(new System.Drawing.Point(b.Left + 19, b.Top + 14)) == b;
+                Func<Button, bool> onTop = b => b.Parent.GetChildAtPoint(new System.Drawing.Point(b.Left + b.Width / 2, b.Top + b.Height / 2)) == b;
                 var panel = cards.Parent;
                 var collapseOverview = Ui.Find<Button>(panel, "▲");
                 collapseOverview.PerformClick();
