@@ -45,6 +45,13 @@ namespace VeldeTo.Tests
             string zip = Directory.GetFiles(Path.Combine(folder, "Backups"), "backup-me-*.zip").Single();
             using (var archive = ZipFile.OpenRead(zip))
                 Assert.Equal(new[] { "server.properties", "world/level.dat" }, archive.Entries.Select(e => e.FullName).OrderBy(n => n));
+
+            // A file that can't be read makes the backup fail and leaves no empty entry.
+            File.Delete(zip);
+            using (new FileStream(Path.Combine(folder, "server.properties"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(ScheduledServerActions.Backup(folder));
+            using (var archive = ZipFile.OpenRead(Directory.GetFiles(Path.Combine(folder, "Backups"), "backup-me-*.zip").Single()))
+                Assert.Equal(new[] { "world/level.dat" }, archive.Entries.Select(e => e.FullName));
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -12,6 +14,10 @@ namespace VeldeTo.Tests
         public void DashboardRowsAndTheirActions()
         {
             string rust = GameInstance("rust"), valheim = GameInstance("valheim");
+            // A pid file older than the process that now has its number: that process is not the server.
+            var unrelated = Process.Start("sleep", "600");
+            File.WriteAllText(Path.Combine(rust, ".manager.pid"), unrelated.Id.ToString());
+            File.SetLastWriteTime(Path.Combine(rust, ".manager.pid"), DateTime.Now.AddMinutes(-5));
             GameServerDashboardForm dashboard = null;
             Ui.Run(async () =>
             {
@@ -55,6 +61,7 @@ namespace VeldeTo.Tests
                 Assert.Equal(new[] { "rust" }, grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[0].Value));
             });
             Assert.False(Directory.Exists(valheim));
+            unrelated.Kill();
         }
     }
 }

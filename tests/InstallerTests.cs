@@ -104,6 +104,22 @@ namespace VeldeTo.Tests
                 await Ui.Until(() => Ui.Messages.Count == 3);
                 Assert.StartsWith("SteamCMD-Vorgang abgeschlossen, aber es wurde noch keine ausführbare Serverdatei gefunden.", Ui.Messages[2]);
             });
+
+            // Closing the window while SteamCMD still runs ends it, once the user confirms.
+            string slow = Executable(Path.Combine(Temp("slow-steamcmd"), "steamcmd.exe"), "#!/bin/sh\necho $$ > pid\nwhile true; do echo Lade; sleep 0.1; done\n");
+            Ui.Run(async () =>
+            {
+                var open = new Button();
+                open.Click += delegate { using (var dialog = new SteamProgressForm(slow, Temp("slow-target"), 123, false)) dialog.ShowDialog(); };
+                Ui.Click(open);
+                var progress = await Ui.Opened<SteamProgressForm>();
+                await Ui.Until(() => Ui.Field<RichTextBox>(progress, "output").Text.Contains("Lade"));
+                Ui.Answer(DialogResult.Yes);
+                progress.Close();
+                int pid = int.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(slow), "pid")));
+                await Ui.Until(() => !GameServerDashboardForm.IsPidRunning(pid), 5);
+                Assert.Equal("SteamCMD läuft noch. Fenster wirklich schließen?", Ui.Messages.Single());
+            });
         }
 
         [Fact]

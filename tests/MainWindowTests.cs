@@ -34,9 +34,11 @@ namespace VeldeTo.Tests
                 await Ui.Until(() => Ui.Field<Label>(form, "hostCpuValue").Text.Contains("% · "));
                 Assert.Matches(@"^\d+% · .+ / .+$", Ui.Field<Label>(form, "hostRamValue").Text);
 
+                var old = cards.Controls.Cast<Control>().ToArray();
                 Ui.Field<TextBox>(form, "overviewFilter").Text = "RUS";
                 Assert.Equal("rust", Ui.All(cards).OfType<Label>().First().Text);
                 Assert.Single(cards.Controls);
+                Assert.All(old, card => Assert.True(card.IsDisposed));
                 Ui.Field<TextBox>(form, "overviewFilter").Text = "";
                 Instance("valheim");
                 await Ui.Until(() => cards.Controls.Count == 3, 5);
@@ -287,7 +289,8 @@ namespace VeldeTo.Tests
         [Fact]
         public void BackupZipsTheServerFolderWithoutLogsAndCaches()
         {
-            string server = Temp("java-server"), backups = Temp("backups");
+            // The folders above the server folder don't count, even one named like an excluded folder.
+            string server = Temp("logs/java-server"), backups = Temp("backups");
             foreach (var file in new[] { "paper.jar", "world/level.dat", "logs/latest.log", "cache/x.bin", "world/session.lock" })
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(server, file)));
@@ -315,7 +318,10 @@ namespace VeldeTo.Tests
                 Ui.Click(Ui.Field<Button>(form, "embeddedCreateButton"));
                 var choice = await Ui.Opened<CreateInstanceForm>();
                 var language = Ui.All(form).OfType<ComboBox>().Single(c => c.Items.Contains("English"));
+                var command = Ui.Field<TextBox>(form, "commandBox");
+                command.Text = "C:\\Gameserver\\rust";
                 language.SelectedItem = "English";
+                Assert.Equal("C:\\Gameserver\\rust", command.Text);
                 Assert.Equal("▤  DATASTORES", Ui.All(form).OfType<Button>().ElementAt(1).Text);
                 Assert.Equal("CREATE SERVER", Ui.All(choice).OfType<Label>().First().Text);
                 Assert.Equal("English", ConfigStore.Load().Language);

@@ -65,6 +65,10 @@ namespace VeldeTo.Tests
             Assert.Equal("{\"ok\":true}", api("start"));
             until(() => count("Done (") == 1);
             Assert.Contains("\"running\":true", api("status"));
+            // A close that is cancelled keeps the web access.
+            Ui.Answer(DialogResult.Cancel);
+            Ui.Run(() => form.Close());
+            Assert.Contains("\"running\":true", api("status"));
             Assert.Equal("{\"ok\":true}", api("command&value=say%20hallo"));
             until(() => count("Command: say hallo") == 1);
             Ui.Run(() => { Ui.Field<TextBox>(form, "commandBox").Text = "list"; Ui.Find<Button>(form, "SENDEN").PerformClick(); });

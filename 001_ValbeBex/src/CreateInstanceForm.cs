@@ -60,6 +60,6 @@ namespace ValbeBex
         /// The file image is copied into a new Bitmap so the stream can close at once; a missing or
         /// unreadable file gives a placeholder of the list's 184 by 69 size.
         /// </summary>
-        static Image LoadChoiceImage(string path){try{if(File.Exists(path))using(FileStream stream=File.OpenRead(path))using(Image source=Image.FromStream(stream))return new Bitmap(source);}catch{}Bitmap bmp=new Bitmap(184,69);using(Graphics g=Graphics.FromImage(bmp)){g.Clear(Color.FromArgb(35,55,75));using(Brush b=new SolidBrush(Color.FromArgb(0,210,255)))g.DrawString("VeldeTo",new Font("Segoe UI",11,FontStyle.Bold),b,15,24);}return bmp;}
+        static Image LoadChoiceImage(string path){try{if(File.Exists(path))using(FileStream stream=File.OpenRead(path))using(Image source=Image.FromStream(stream))return new Bitmap(source);}catch{}Bitmap bmp=new Bitmap(184,69);using(Graphics g=Graphics.FromImage(bmp)){g.Clear(Color.FromArgb(35,55,75));using(Brush b=new SolidBrush(Color.FromArgb(0,210,255)))using(Font font=new Font("Segoe UI",11,FontStyle.Bold))g.DrawString("VeldeTo",font,b,15,24);}return bmp;}
     }
 }

@@ -147,16 +147,18 @@ namespace ValbeBex
                 // directly under the server root.
                 foreach(char invalid in Path.GetInvalidFileNameChars())name=name.Replace(invalid,'-');
                 string target=Path.Combine(AppPaths.ServerRoot,name);
-                // Stops a folder from being imported onto itself; the comparison ignores case, as
-                // Windows paths do.
-                if(string.Equals(source,Path.GetFullPath(target).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))
+                // Stops a folder from being imported onto itself or into a folder inside it, such as
+                // the server root itself; the comparison ignores case, as Windows paths do.
+                if(string.Equals(source,Path.GetFullPath(target).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)||Path.GetFullPath(target).StartsWith(source+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))
                 {
                     MessageBox.Show("Dieser Serverordner befindet sich bereits im Manager.");
                     return;
                 }
                 // Counts files in all subfolders; the number is shown in the confirmation, and an
                 // empty tree aborts.
-                int count=Directory.GetFiles(source,"*",SearchOption.AllDirectories).Length;
+                int count;
+                try{count=Directory.GetFiles(source,"*",SearchOption.AllDirectories).Length;}
+                catch(Exception ex){MessageBox.Show(ex.Message,"Ordnerimport fehlgeschlagen",MessageBoxButtons.OK,MessageBoxIcon.Error);return;}
                 if(count==0)
                 {
                     MessageBox.Show("Der ausgewählte Ordner enthält keine Serverdateien.");

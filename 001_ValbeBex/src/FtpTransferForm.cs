@@ -118,8 +118,8 @@ namespace ValbeBex
             var host = hostBox.Text.Trim();
             if (host.StartsWith("ftp://", StringComparison.OrdinalIgnoreCase)) host = host.Substring(6);
             host = host.TrimEnd('/');
-            // Thrown inside Task.Run in every caller, so the awaiting handler catches it and shows
-            // it like any other FTP error.
+            // Thrown inside the try of every caller, so the handler catches it and shows it like
+            // any other FTP error.
             if (host.Length == 0) throw new InvalidOperationException("Bitte eine FTP-Serveradresse eingeben.");
             var rawPath = (pathBox.Text.Trim().Length == 0 ? "/" : pathBox.Text.Trim()).Replace("\\", "/");
             if (!rawPath.StartsWith("/")) rawPath = "/" + rawPath;
@@ -134,9 +134,10 @@ namespace ValbeBex
         }
 
         /// <summary>
-        /// Builds a fresh request for one operation: binary mode passes bytes unchanged, passive
-        /// mode has the client open the data connection, and KeepAlive false closes the control
-        /// connection afterwards. Both timeouts are 30000 ms.
+        /// Builds a fresh request for one operation, on the UI thread, which alone may read the
+        /// form's boxes; the caller's worker thread only sends it. Binary mode passes bytes
+        /// unchanged, passive mode has the client open the data connection, and KeepAlive false
+        /// closes the control connection afterwards. Both timeouts are 30000 ms.
         /// </summary>
         private FtpWebRequest CreateRequest(Uri uri, string method)
         {
@@ -157,11 +158,10 @@ namespace ValbeBex
             try
             {
                 SetBusy("Verbinde mit dem FTP-Server …");
+                // ListDirectory asks for names only, one per line, and the reply is decoded as UTF-8.
+                var req = CreateRequest(BuildUri(""), WebRequestMethods.Ftp.ListDirectory);
                 var text = await Task.Run(() =>
                 {
-                    // ListDirectory asks for names only, one per line, and the reply is decoded as
-                    // UTF-8.
-                    var req = CreateRequest(BuildUri(""), WebRequestMethods.Ftp.ListDirectory);
                     using (var response = (FtpWebResponse)req.GetResponse())
                     using (var reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8))
                         return reader.ReadToEnd();
@@ -194,10 +194,10 @@ namespace ValbeBex
                 try
                 {
                     SetBusy("Lade " + Path.GetFileName(dialog.FileName) + " hoch …");
+                    var target = BuildUri(Path.GetFileName(dialog.FileName));
+                    var req = CreateRequest(target, WebRequestMethods.Ftp.UploadFile);
                     await Task.Run(() =>
                     {
-                        var target = BuildUri(Path.GetFileName(dialog.FileName));
-                        var req = CreateRequest(target, WebRequestMethods.Ftp.UploadFile);
                         using (var source = File.OpenRead(dialog.FileName))
                         {
                             // ContentLength is set from the local file size before the request
@@ -234,9 +234,9 @@ namespace ValbeBex
                 try
                 {
                     SetBusy("Lade " + remoteName + " herunter …");
+                    var req = CreateRequest(BuildUri(remoteName), WebRequestMethods.Ftp.DownloadFile);
                     await Task.Run(() =>
                     {
-                        var req = CreateRequest(BuildUri(remoteName), WebRequestMethods.Ftp.DownloadFile);
                         using (var response = (FtpWebResponse)req.GetResponse())
                         using (var stream = response.GetResponseStream())
                         using (var output = File.Create(dialog.FileName)) stream.CopyTo(output);

@@ -41,6 +41,7 @@ public GameServerDashboardForm()
  // A Windows Forms Timer raises Tick on the UI thread, so RefreshStatusOnly can touch grid cells
  // directly every 2000 ms.
  timer=new Timer();timer.Interval=2000;timer.Tick+=delegate{RefreshStatusOnly();};timer.Start();
+ FormClosed+=delegate{timer.Dispose();};
 }
 
 private void BuildInterface()
@@ -181,8 +182,9 @@ private async Task StartSelected()
   // thread.
   p.OutputDataReceived+=(s,e)=>Append("["+Path.GetFileName(folder)+"] "+e.Data);
   p.ErrorDataReceived+=(s,e)=>Append("["+Path.GetFileName(folder)+"] "+e.Data);
-  // Removing the pid file on exit lets the next timer tick show the server as OFFLINE.
-  p.Exited+=delegate{try{File.Delete(Path.Combine(folder,".manager.pid"));}catch{}Append("["+Path.GetFileName(folder)+"] Prozess beendet.");};
+  // Removing the pid file on exit lets the next timer tick show the server as OFFLINE; a file
+  // that a restart has meanwhile written for the next process is left alone.
+  p.Exited+=delegate{try{if(ReadPid(folder)==p.Id)File.Delete(Path.Combine(folder,".manager.pid"));}catch{}Append("["+Path.GetFileName(folder)+"] Prozess beendet.");};
   // BeginOutputReadLine and BeginErrorReadLine are only valid after Start and depend on the
   // redirection flags set in BuildStartInfo.
   p.Start();p.BeginOutputReadLine();p.BeginErrorReadLine();
@@ -198,8 +200,9 @@ private async Task StartSelected()
 private async Task<bool> StopSelected(bool confirm=true)
 {
  string folder=GetSelectedPath();if(folder==null)return false;int pid=ReadPid(folder);
- // Reporting true when the server is already off lets restart and uninstall carry on.
- if(!IsPidRunning(pid)){MessageBox.Show("Dieser Gameserver ist bereits aus.");return true;}
+ // Reporting true when the server is already off lets restart and uninstall carry on; Stop All
+ // (confirm false) passes over it without a message.
+ if(!IsPidRunning(pid)){if(confirm)MessageBox.Show("Dieser Gameserver ist bereits aus.");return true;}
  if(confirm && MessageBox.Show("Gameserver stoppen?\n\n"+Path.GetFileName(folder)+"\nPID: "+pid,"Stopp bestätigen",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return false;
  try
  {
@@ -298,18 +301,20 @@ private static string DetectLaunchFile(string folder)
  try{return Directory.GetFiles(folder,"*.exe",SearchOption.AllDirectories).Where(x=>{string n=Path.GetFileNameWithoutExtension(x);return n.IndexOf("server",StringComparison.OrdinalIgnoreCase)>=0 || n.IndexOf("dedicated",StringComparison.OrdinalIgnoreCase)>=0;}).FirstOrDefault();}catch{return null;}
 }
 /// <summary>
-/// Returns 0 when the file is missing, unreadable or not a number, and IsPidRunning treats 0 as not
-/// running.
+/// Returns 0 when the file is missing, unreadable or not a number, or when a process with that
+/// number started after the file was written and so only reuses the number of an ended server;
+/// IsPidRunning treats 0 as not running.
 /// </summary>
-public static int ReadPid(string folder){try{string f=Path.Combine(folder,".manager.pid");int pid;return File.Exists(f)&&int.TryParse(File.ReadAllText(f),out pid)?pid:0;}catch{return 0;}}
+public static int ReadPid(string folder){try{string f=Path.Combine(folder,".manager.pid");int pid;if(!File.Exists(f)||!int.TryParse(File.ReadAllText(f),out pid))return 0;try{if(Process.GetProcessById(pid).StartTime>File.GetLastWriteTime(f))return 0;}catch{}return pid;}catch{return 0;}}
 /// <summary>
 /// GetProcessById throws when no process has that id, and the catch turns this into false.
 /// </summary>
 public static bool IsPidRunning(int pid){if(pid<=0)return false;try{return !Process.GetProcessById(pid).HasExited;}catch{return false;}}
 /// <summary>
 /// Calls from worker threads re-post themselves with BeginInvoke; each line gets an HH:mm:ss
-/// prefix, and the caret is moved to the end so the box scrolls to the newest output.
+/// prefix, and the caret is moved to the end so the box scrolls to the newest output. Once the
+/// dashboard is closed, the output of servers that go on running is dropped.
 /// </summary>
-private void Append(string text){if(string.IsNullOrEmpty(text))return;if(console.InvokeRequired){console.BeginInvoke((MethodInvoker)delegate{Append(text);});return;}console.AppendText("["+DateTime.Now.ToString("HH:mm:ss")+"] "+text+Environment.NewLine);console.SelectionStart=console.TextLength;console.ScrollToCaret();}
+private void Append(string text){if(string.IsNullOrEmpty(text)||console.IsDisposed)return;if(console.InvokeRequired){try{console.BeginInvoke((MethodInvoker)delegate{Append(text);});}catch(InvalidOperationException){}return;}console.AppendText("["+DateTime.Now.ToString("HH:mm:ss")+"] "+text+Environment.NewLine);console.SelectionStart=console.TextLength;console.ScrollToCaret();}
 }
 }

@@ -473,10 +473,10 @@ namespace ValbeBex
             statusTimer.Tick += delegate { UpdateStatus(); };
             statusTimer.Start();
 
-            // The remote server is disposed first on every close attempt. If the managed process
-            // is still running, Cancel aborts the close. No closes and leaves the process running.
+            // If the managed process is still running, Cancel aborts the close. No closes and
+            // leaves the process running. The remote server is disposed only when the window
+            // really closes, so a cancelled close keeps remote web access running.
             FormClosing += async delegate(object sender, FormClosingEventArgs e) {
-                if (remoteWebServer != null) remoteWebServer.Dispose();
                 if (managedProcess != null && !managedProcess.HasExited) {
                     DialogResult result = MessageBox.Show("Der Server läuft. Soll er vor dem Schließen sauber gestoppt werden?", "Server läuft", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
                     if (result == DialogResult.Cancel) { e.Cancel = true; return; }
@@ -490,6 +490,7 @@ namespace ValbeBex
                         Close();
                     }
                 }
+                if (!e.Cancel && remoteWebServer != null) remoteWebServer.Dispose();
             };
         }
 
@@ -784,8 +785,9 @@ namespace ValbeBex
                 process.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) AppendConsole("[" + name + "] " + e.Data); };
                 process.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs e) { if (e.Data != null) AppendConsole("[" + name + "] " + e.Data); };
                 // When the process exits, its PID file is deleted so the next status pass shows it
-                // as offline. A failed delete is ignored.
-                process.Exited += delegate { try { File.Delete(Path.Combine(folder, ".manager.pid")); } catch { } AppendConsole("[" + name + "] Prozess beendet."); };
+                // as offline, unless a restart has meanwhile written the next process's PID. A
+                // failed delete is ignored.
+                process.Exited += delegate { try { if (GameServerDashboardForm.ReadPid(folder) == process.Id) File.Delete(Path.Combine(folder, ".manager.pid")); } catch { } AppendConsole("[" + name + "] Prozess beendet."); };
                 process.Start(); process.BeginOutputReadLine(); process.BeginErrorReadLine();
                 // The PID is written as plain ASCII digits after the start. `UpdateStatus` and the
                 // stop and uninstall paths read this file back to find the process.
@@ -862,11 +864,12 @@ namespace ValbeBex
                             // `ServerPath` `D:\srv`, the file `D:\srv\world\level.dat` becomes
                             // `world\level.dat`.
                             string relative = file.Substring(config.ServerPath.Length).TrimStart(Path.DirectorySeparatorChar);
-                            string normalized = file.Replace(Path.DirectorySeparatorChar, '\\').ToLowerInvariant();
-                            // Matching runs on the lower-cased full path, its separators written
-                            // as backslashes, with a backslash on both sides. Any folder segment
-                            // with one of these names excludes everything under it, at any depth,
-                            // and so do `session.lock` files.
+                            string normalized = ("\\" + relative).Replace(Path.DirectorySeparatorChar, '\\').ToLowerInvariant();
+                            // Matching runs on the lower-cased path inside the server folder, with
+                            // a leading backslash and its separators written as backslashes, with
+                            // a backslash on both sides. Any folder segment with one of these
+                            // names excludes everything under it, at any depth, and so do
+                            // `session.lock` files; the folders above the server folder don't.
                             bool excluded = new[] { "\\cache\\", "\\logs\\", "\\runtime\\", "\\libraries\\", "\\backups\\", "\\.manager-backups\\" }.Any(x => normalized.Contains(x));
                             if (excluded || Path.GetFileName(file).Equals("session.lock", StringComparison.OrdinalIgnoreCase)) continue;
                             try {
@@ -1179,7 +1182,8 @@ namespace ValbeBex
             // Layout is suspended while the old cards are disposed and the new ones are built, so
             // the panel arranges them once at `ResumeLayout`.
             instanceCards.SuspendLayout();
-            foreach (Control control in instanceCards.Controls) control.Dispose();
+            // A copy is walked, because each disposed card leaves the collection.
+            foreach (Control control in instanceCards.Controls.Cast<Control>().ToArray()) control.Dispose();
             instanceCards.Controls.Clear();
             foreach (ListViewItem item in gameOverview.Items) {
                 string itemName = item.Text;
@@ -1329,9 +1333,9 @@ namespace ValbeBex
                     if (filter.Length > 0 && Path.GetFileName(folder).IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
                     int pid = 0;
                     string pidFile = Path.Combine(folder, ".manager.pid");
-                    // The PID comes from the folder's PID file. A missing or unparsable file
-                    // leaves it at 0.
-                    if (File.Exists(pidFile)) int.TryParse(File.ReadAllText(pidFile), out pid);
+                    // The PID comes from the folder's PID file. A missing or unparsable file, or
+                    // one whose number a later process has taken, leaves it at 0.
+                    if (File.Exists(pidFile)) pid = GameServerDashboardForm.ReadPid(folder);
                     bool isRunning = false;
                     // The instance counts as running only when a process with that PID exists and
                     // has not exited. A lookup that throws counts as not running.

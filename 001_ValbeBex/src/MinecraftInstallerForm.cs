@@ -76,12 +76,13 @@ namespace ValbeBex
             // Stays disabled for the whole run so a second click cannot start another install into
             // the same folder; the finally block restores it.
             installButton.Enabled=false; status.Text="PaperMC-Daten werden geladen …";
+            // The boxes are read here on the UI thread; the worker below uses only these copies.
+            string version=versionBox.Text.Trim(), minRam=minRamBox.Text.Trim(), maxRam=maxRamBox.Text.Trim();
             try
             {
                 string finalVersion=await Task.Run(()=>{
                     Directory.CreateDirectory(folder);
                     JavaScriptSerializer json=new JavaScriptSerializer();
-                    string version=versionBox.Text.Trim();
                     using(WebClient client=PaperClient())
                     {
                         if(version.Length==0 || version.StartsWith("automatisch",StringComparison.OrdinalIgnoreCase))
@@ -124,7 +125,7 @@ namespace ValbeBex
                     // The RAM texts are inserted unchanged, so the defaults give java -Xms2G
                     // -Xmx6G; cd /d %~dp0 makes the script run from its own folder wherever it is
                     // launched.
-                    string start="@echo off\r\ncd /d \"%~dp0\"\r\njava -Xms"+minRamBox.Text.Trim()+" -Xmx"+maxRamBox.Text.Trim()+" -XX:+UseG1GC -jar paper.jar --nogui\r\npause\r\n";
+                    string start="@echo off\r\ncd /d \"%~dp0\"\r\njava -Xms"+minRam+" -Xmx"+maxRam+" -XX:+UseG1GC -jar paper.jar --nogui\r\npause\r\n";
                     File.WriteAllText(Path.Combine(folder,"start.bat"),start,Encoding.ASCII);
                     return version;
                 });

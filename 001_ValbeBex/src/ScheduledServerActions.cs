@@ -26,6 +26,7 @@ namespace ValbeBex
                 String backup=Path.Combine(backupFolder,Path.GetFileName(folder)+"-"+DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss")+".zip");
                 // CreateNew fails if a zip with the same second-based name already exists. The
                 // outer catch then returns false.
+                bool complete=true;
                 using(FileStream output=new FileStream(backup,FileMode.CreateNew))
                 using(ZipArchive archive=new ZipArchive(output,ZipArchiveMode.Create))
                 {
@@ -40,15 +41,16 @@ namespace ValbeBex
                         if(marker.Contains("\\logs\\")||marker.Contains("\\cache\\")||marker.Contains("\\runtime\\")||marker.Contains("\\backups\\")||Path.GetFileName(file).Equals("session.lock",StringComparison.OrdinalIgnoreCase))continue;
                         try
                         {
-                            ZipArchiveEntry item=archive.CreateEntry(entry,CompressionLevel.Optimal);
                             // The share flags let the backup read files that a running server
-                            // still holds open for writing.
+                            // still holds open for writing. The entry is created only once its
+                            // file is open, so a file that can't be read leaves no empty entry;
+                            // the others are still saved, but the backup reports failure.
                             using(FileStream source=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read|FileShare.Write|FileShare.Delete))
-                            using(Stream target=item.Open())source.CopyTo(target);
-                        }catch(IOException){}
+                            using(Stream target=archive.CreateEntry(entry,CompressionLevel.Optimal).Open())source.CopyTo(target);
+                        }catch(IOException){complete=false;}
                     }
                 }
-                return File.Exists(backup);
+                return complete&&File.Exists(backup);
             }catch{return false;}
         }
 

@@ -499,8 +499,8 @@ namespace ValbeBex
                         string key=game.StoreAppId.ToString();
                         // Skips IDs already loaded from the disk cache or an earlier pass, then
                         // redraws the list so tiles pick up the new key. That means one full
-                        // redraw per downloaded cover.
-                        if(!covers.Images.ContainsKey(key))covers.Images.Add(key,cover);
+                        // redraw per downloaded cover. A cover that is not added is released.
+                        if(!covers.Images.ContainsKey(key))covers.Images.Add(key,cover);else cover.Dispose();
                         ApplyFilter();
                     });
                 }

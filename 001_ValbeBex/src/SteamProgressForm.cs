@@ -2,9 +2,9 @@
  * Runs the download tool at steamCmd as a hidden child process to install or update the given app
  * ID into the target folder. Its standard output and error are streamed line by line into a
  * read-only text box. The run starts once the window is first shown. The process field is shared
- * with the closing handler, which asks for confirmation while the process is still running. Output
- * events arrive on background threads, so Append moves each line to the UI thread before writing
- * it.
+ * with the closing handler, which asks for confirmation while the process is still running and
+ * then ends it. Output events arrive on background threads, so Append moves each line to the UI
+ * thread before writing it.
  */
 using System;
 using System.Diagnostics;
@@ -48,8 +48,8 @@ namespace ValbeBex
 
             FormClosing += (_, e) =>
             {
-                // process stays null until Run assigns it, so closing before the run starts needs
-                // no confirmation.
+                // process is null before Run assigns it and again after the run, so closing then
+                // needs no confirmation. Closing while it runs ends the tool with the window.
                 if (process != null && !process.HasExited)
                 {
                     var result = MessageBox.Show(
@@ -58,6 +58,8 @@ namespace ValbeBex
                         MessageBoxButtons.YesNo);
                     if (result == DialogResult.No)
                         e.Cancel = true;
+                    else
+                        try { process.Kill(); } catch { }
                 }
             };
         }
@@ -104,19 +106,26 @@ namespace ValbeBex
                 // being thrown.
                 Append("\nFEHLER: " + ex.Message);
             }
+            finally
+            {
+                // The process and its pipes are released once the run is over.
+                process.Dispose();
+                process = null;
+            }
         }
 
         private void Append(string line)
         {
-            // A null line marks the end of a redirected stream.
-            if (line == null)
+            // A null line marks the end of a redirected stream; after the window has closed,
+            // nothing is written.
+            if (line == null || output.IsDisposed)
                 return;
 
             if (output.InvokeRequired)
             {
                 // BeginInvoke queues the call without blocking the reading thread, and Append then
                 // runs again on the UI thread.
-                output.BeginInvoke((MethodInvoker)(() => Append(line)));
+                try { output.BeginInvoke((MethodInvoker)(() => Append(line))); } catch (InvalidOperationException) { }
                 return;
             }
 

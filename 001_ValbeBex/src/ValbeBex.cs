@@ -264,10 +264,12 @@ namespace ValbeBex
         }
 
         /// <summary>
-        /// Walks the whole control tree and maps every Text back to German.
+        /// Walks the whole control tree and maps every Text back to German. Text boxes hold what
+        /// the user typed, such as a server path, and are left as they are.
         /// </summary>
         static void RestoreGerman(Control control)
         {
+            if (control is TextBoxBase) return;
             control.Text = FindGermanKey(control.Text);
             foreach (Control child in control.Controls) RestoreGerman(child);
         }
@@ -275,10 +277,11 @@ namespace ValbeBex
         /// <summary>
         /// Tries an exact whole-text match first. Otherwise it replaces whole words inside the
         /// text, longest German keys first, so "GAMESERVER DEINSTALLIEREN" is handled before
-        /// "GAMESERVER" can split it.
+        /// "GAMESERVER" can split it. Text boxes, as in RestoreGerman, are left as they are.
         /// </summary>
         static void TranslateControl(Control control, System.Collections.Generic.Dictionary<string, string> language)
         {
+            if (control is TextBoxBase) return;
             string german = FindGermanKey(control.Text);
             if (language.TryGetValue(german, out var translated))
             {
@@ -297,8 +300,8 @@ namespace ValbeBex
         }
 
         /// <summary>
-        /// First pass: if the text exactly equals a translation in any language, its German key is
-        /// returned. Second pass: each translated phrase is replaced by its German key as a whole
+        /// First pass: a text that is itself a German key comes back unchanged, and if the text
+        /// exactly equals a translation in any language, its German key is returned. Second pass: each translated phrase is replaced by its German key as a whole
         /// word. For example, "▣  GAME SERVERS" becomes "▣  GAMESERVER". Text with no known phrase
         /// comes back unchanged.
         /// </summary>
@@ -308,6 +311,7 @@ namespace ValbeBex
             // Those entries all map to the same German key, for example "Disco" to "Festplatte".
             foreach (var language in Texts.Values)
             {
+                if (language.ContainsKey(text)) return text;
                 foreach (var pair in language)
                     if (string.Equals(pair.Value, text, StringComparison.Ordinal)) return pair.Key;
             }

@@ -142,10 +142,11 @@ namespace ValbeBex
                 // The rule name is fixed per server and protocol, for example "VeldeTo Valheim
                 // UDP". Deleting it first means a repeat run replaces the rule instead of adding a
                 // duplicate. The delete's output is discarded, and it may fail harmlessly when no
-                // such rule exists yet.
+                // such rule exists yet. The name is in plain quotes, which cmd hands on to netsh as
+                // they are, so its spaces stay inside the one value.
                 string rule = "VeldeTo " + safe + " " + protocol;
-                commands.Add("netsh advfirewall firewall delete rule name=\\\"" + rule + "\\\" >nul 2>&1");
-                commands.Add("netsh advfirewall firewall add rule name=\\\"" + rule + "\\\" dir=in action=allow protocol=" + protocol + " localport=" + config.Port + " profile=any");
+                commands.Add("netsh advfirewall firewall delete rule name=\"" + rule + "\" >nul 2>&1");
+                commands.Add("netsh advfirewall firewall add rule name=\"" + rule + "\" dir=in action=allow protocol=" + protocol + " localport=" + config.Port + " profile=any");
             }
             // The commands are joined with " & ", so each one runs whatever the previous one
             // returned. Verb "runas" needs UseShellExecute and raises the UAC prompt once for the
@@ -241,15 +242,25 @@ namespace ValbeBex
             fileList.Items.Clear(); editor.Clear(); editor.Enabled = false; selectedFile = null;
             if (serverBox.SelectedItem == null) return;
             selectedServer = Path.Combine(AppPaths.ServerRoot, serverBox.SelectedItem.ToString());
-            // Searches every subfolder, keeps only files accepted by IsEditableFile and sorts them
-            // by full path.
-            foreach (string file in Directory.GetFiles(selectedServer, "*", SearchOption.AllDirectories).Where(IsEditableFile).OrderBy(x => x))
+            // Searches every readable subfolder, keeps only files accepted by IsEditableFile and
+            // sorts them by full path.
+            foreach (string file in ReadableFiles(selectedServer).Where(IsEditableFile).OrderBy(x => x))
             {
                 // The list shows paths relative to the server folder; OpenSelectedFile rebuilds
                 // the full path from them.
                 fileList.Items.Add(file.Substring(selectedServer.Length).TrimStart(Path.DirectorySeparatorChar));
             }
             status.Text = fileList.Items.Count + " bearbeitbare Konfigurationsdateien gefunden.";
+        }
+        /// <summary>
+        /// All files below the folder; a subfolder that can't be read, or that disappears meanwhile,
+        /// is left out with everything under it.
+        /// </summary>
+        private static IEnumerable<string> ReadableFiles(string folder)
+        {
+            string[] files, folders;
+            try { files = Directory.GetFiles(folder); folders = Directory.GetDirectories(folder); } catch (Exception) { return new string[0]; }
+            return files.Concat(folders.SelectMany(ReadableFiles));
         }
         private bool IsEditableFile(string file)
         {

@@ -92,8 +92,9 @@ namespace DravaRel {
   static void ExtractPayload(string target){using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("ManagerPayload"))using(ZipArchive archive=new ZipArchive(s,ZipArchiveMode.Read)){string root=Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;foreach(ZipArchiveEntry entry in archive.Entries){string destination=Path.GetFullPath(Path.Combine(target,entry.FullName));if(!destination.StartsWith(root,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("Ungültiger Paketpfad.");if(String.IsNullOrEmpty(entry.Name)){Directory.CreateDirectory(destination);continue;}Directory.CreateDirectory(Path.GetDirectoryName(destination));using(Stream i=entry.Open()){using(FileStream o=File.Create(destination))i.CopyTo(o);}}}}
   /// <summary>
   /// Spaces are encoded as %20 so that the file URI stays one unbroken URL value in the shortcut
-  /// file.
+  /// file. The file is written in the system's ANSI code page, as Windows reads it, so umlauts in
+  /// the path stay.
   /// </summary>
-  static void CreateInternetShortcut(string shortcut,string executable){string uri="file:///"+executable.Replace("\\","/").Replace(" ","%20");File.WriteAllText(shortcut,"[InternetShortcut]\r\nURL="+uri+"\r\nIconFile="+executable+"\r\nIconIndex=0\r\n",Encoding.ASCII);}
+  static void CreateInternetShortcut(string shortcut,string executable){string uri="file:///"+executable.Replace("\\","/").Replace(" ","%20");File.WriteAllText(shortcut,"[InternetShortcut]\r\nURL="+uri+"\r\nIconFile="+executable+"\r\nIconIndex=0\r\n",Encoding.Default);}
  }
 }
