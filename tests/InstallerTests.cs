@@ -106,7 +106,7 @@ namespace VeldeTo.Tests
             });
 
             // Closing the window while SteamCMD still runs ends it, once the user confirms.
-            string slow = Executable(Path.Combine(Temp("slow-steamcmd"), "steamcmd.exe"), "#!/bin/sh\necho $$ > pid\nwhile true; do echo Lade; sleep 0.1; done\n");
+            string slow = Executable(Path.Combine(Temp("slow-steamcmd"), "steamcmd.exe"), "#!/bin/sh\necho $$ > pid\necho Lade\nexec sleep 600\n");
             Ui.Run(async () =>
             {
                 var open = new Button();
