@@ -303,9 +303,10 @@ private static string DetectLaunchFile(string folder)
 /// <summary>
 /// Returns 0 when the file is missing, unreadable or not a number, or when a process with that
 /// number started after the file was written and so only reuses the number of an ended server;
-/// IsPidRunning treats 0 as not running.
+/// IsPidRunning treats 0 as not running. Two seconds of leeway allow for file and process times
+/// that are kept less exactly than the few milliseconds between a start and its file.
 /// </summary>
-public static int ReadPid(string folder){try{string f=Path.Combine(folder,".manager.pid");int pid;if(!File.Exists(f)||!int.TryParse(File.ReadAllText(f),out pid))return 0;try{if(Process.GetProcessById(pid).StartTime>File.GetLastWriteTime(f))return 0;}catch{}return pid;}catch{return 0;}}
+public static int ReadPid(string folder){try{string f=Path.Combine(folder,".manager.pid");int pid;if(!File.Exists(f)||!int.TryParse(File.ReadAllText(f),out pid))return 0;try{if(Process.GetProcessById(pid).StartTime>File.GetLastWriteTime(f).AddSeconds(2))return 0;}catch{}return pid;}catch{return 0;}}
 /// <summary>
 /// GetProcessById throws when no process has that id, and the catch turns this into false.
 /// </summary>
