@@ -1331,11 +1331,9 @@ namespace ValbeBex
                     // The filter is a case-insensitive substring match on the folder name. An
                     // empty filter lists every folder.
                     if (filter.Length > 0 && Path.GetFileName(folder).IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                    int pid = 0;
-                    string pidFile = Path.Combine(folder, ".manager.pid");
                     // The PID comes from the folder's PID file. A missing or unparsable file, or
                     // one whose number a later process has taken, leaves it at 0.
-                    if (File.Exists(pidFile)) pid = GameServerDashboardForm.ReadPid(folder);
+                    int pid = GameServerDashboardForm.ReadPid(folder);
                     bool isRunning = false;
                     // The instance counts as running only when a process with that PID exists and
                     // has not exited. A lookup that throws counts as not running.
