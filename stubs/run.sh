@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Prepares the stand-ins of stubs/ and runs the given command with them (VeldeTo's stubs/):
-#   bash stubs/run.sh mono 001_ValbeBex/bin/Debug/net48/VeldeTo-Server-Manager.exe
+#   bash stubs/run.sh mono ValbeBex/bin/Debug/net48/VeldeTo-Server-Manager.exe
 # It builds the kernel32 library, the Minecraft server jar, the SteamCMD stand-in and the covers
 # into stubs/build/, starts the web stand-in on a free loopback port and sets the environment:
 # PATH (the Windows programs in stubs/bin), COMSPEC, MONO_CONFIG (kernel32), STEAMCMD_DEPOTS and
