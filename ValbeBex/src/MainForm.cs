@@ -54,11 +54,11 @@ namespace ValbeBex
         DateTime lastCpuSample;
 
         Label statusLabel;
-        Label pidLabel;
-        Label uptimeLabel;
-        Label memoryLabel;
-        Label cpuLabel;
-        Label playersLabel;
+        Label totalCountLabel;
+        Label onlineCountLabel;
+        Label offlineCountLabel;
+        Label configuredCountLabel;
+        Label instanceCountLabel;
         Label pathLabel;
         RichTextBox console;
         TextBox commandBox;
@@ -253,11 +253,11 @@ namespace ValbeBex
             pathLabel.Visible = false;
             // These five labels receive the summary counts that `UpdateStatus` writes on each
             // tick.
-            pidLabel = new Label();
-            uptimeLabel = new Label();
-            memoryLabel = new Label();
-            cpuLabel = new Label();
-            playersLabel = new Label();
+            totalCountLabel = new Label();
+            onlineCountLabel = new Label();
+            offlineCountLabel = new Label();
+            configuredCountLabel = new Label();
+            instanceCountLabel = new Label();
             AddHostMetric(hero, "CPU", 20, Color.FromArgb(65, 105, 225), out hostCpuValue, out hostCpuBar);
             AddHostMetric(hero, "ARBEITSSPEICHER", 260, Color.FromArgb(165, 0, 165), out hostRamValue, out hostRamBar);
             AddHostMetric(hero, "FESTPLATTE", 500, Color.FromArgb(35, 155, 45), out hostDiskValue, out hostDiskBar);
@@ -410,18 +410,18 @@ namespace ValbeBex
             };
 
             bool draggingSections = false;
-            int dragStartY = 0;
-            int dragStartHeight = 0;
+            int dragStartX = 0;
+            int dragStartWidth = 0;
             // Starting a drag first re-shows everything the collapse buttons hid. It records the
-            // cursor X (in `dragStartY`) and the current overview width (in `dragStartHeight`).
-            // Mouse capture keeps move events arriving after the pointer leaves the thin bar.
+            // cursor X and the current overview width. Mouse capture keeps move events arriving
+            // after the pointer leaves the thin bar.
             resizeBar.MouseDown += delegate(object sender, MouseEventArgs e) {
                 if (e.Button == MouseButtons.Left) {
                     embeddedCreateButton.Visible = instanceCards.Visible = true;
                     console.Visible = commandBox.Visible = sendButton.Visible = true;
                     draggingSections = true;
-                    dragStartY = Cursor.Position.X;
-                    dragStartHeight = overviewPanel.Width;
+                    dragStartX = Cursor.Position.X;
+                    dragStartWidth = overviewPanel.Width;
                     resizeBar.Capture = true;
                 }
             };
@@ -429,7 +429,7 @@ namespace ValbeBex
             // width of 700 with the mouse moved 40 px left gives 660, before clamping.
             resizeBar.MouseMove += delegate {
                 if (draggingSections) {
-                    resizeSections(dragStartHeight + Cursor.Position.X - dragStartY);
+                    resizeSections(dragStartWidth + Cursor.Position.X - dragStartX);
                 }
             };
             // Releasing any mouse button ends the drag and frees the capture.
@@ -1035,7 +1035,7 @@ namespace ValbeBex
         string HandleRemoteRequest(string action, string value)
         {
             string result = "";
-            this.Invoke((Delegate)(MethodInvoker)delegate {
+            this.Invoke((MethodInvoker)delegate {
                 if (action == "status") result = "{\"running\":" + (IsServerRunning() ? "true" : "false") + ",\"name\":\"" + RemoteManagerServer.Json(config.ServerName) + "\",\"console\":\"" + RemoteManagerServer.Json(console.Text) + "\"}";
                 else if (action == "start") { StartServer(); result = "{\"ok\":true}"; }
                 else if (action == "stop") { StopServer(); result = "{\"ok\":true}"; }
@@ -1370,11 +1370,11 @@ namespace ValbeBex
                 RenderInstanceCards();
                 // The summary counts for total, online, offline and configured instances go into
                 // these labels; total appears twice.
-                pidLabel.Text = folders.Length.ToString();
-                uptimeLabel.Text = online.ToString();
-                memoryLabel.Text = (folders.Length - online).ToString();
-                cpuLabel.Text = configured.ToString();
-                playersLabel.Text = folders.Length.ToString();
+                totalCountLabel.Text = folders.Length.ToString();
+                onlineCountLabel.Text = online.ToString();
+                offlineCountLabel.Text = (folders.Length - online).ToString();
+                configuredCountLabel.Text = configured.ToString();
+                instanceCountLabel.Text = folders.Length.ToString();
                 statusLabel.Text = online > 0 ? "● " + online + " ONLINE" : "● ALLE OFFLINE";
                 statusLabel.ForeColor = online > 0 ? Green : Muted;
             } catch {
