@@ -32,7 +32,7 @@ namespace ValbeBex
         /// success and Muted at start.
         /// </summary>
         private readonly Color Background = Color.FromArgb(12, 18, 28);
-        private readonly Color Panel = Color.FromArgb(20, 29, 43);
+        private readonly Color PanelColor = Color.FromArgb(20, 29, 43);
         private readonly Color Cyan = Color.FromArgb(0, 210, 255);
         private readonly Color Green = Color.FromArgb(42, 219, 126);
         private readonly Color Muted = Color.FromArgb(150, 165, 185);
@@ -54,7 +54,7 @@ namespace ValbeBex
 
             // Child controls are positioned relative to this panel; AddText places each caption 22
             // px above its box, so boxes at y 40 line up with the Port caption at y 18.
-            var connection = new Panel { BackColor = Panel, Location = new Point(28, 105), Size = new Size(826, 155), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
+            var connection = new Panel { BackColor = PanelColor, Location = new Point(28, 105), Size = new Size(826, 155), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             Controls.Add(connection);
             hostBox = AddText(connection, "Serveradresse", 20, 40, 245); hostBox.Text = "ftp.example.de";
             // The range 1–65535 keeps the value within TCP ports; BuildUri writes it straight into
@@ -208,7 +208,7 @@ namespace ValbeBex
                         // Reading the response after the request stream is closed finishes the
                         // transfer and turns an error reply from the server into an exception
                         // here.
-                        using ((FtpWebResponse)req.GetResponse()) { }
+                        using (req.GetResponse()) { }
                     });
                     status.ForeColor = Green; status.Text = "Upload abgeschlossen: " + Path.GetFileName(dialog.FileName);
                     // The refresh shows the new file in the list and reports its own errors; if it
