@@ -22,7 +22,7 @@ namespace ValbeBex
         /// The prefixes keep this tool's restart and backup tasks apart from each other and from
         /// other scheduled tasks.
         /// </summary>
-        private const String TaskPrefix = "VeldeTo-Restart-";
+        private const String RestartTaskPrefix = "VeldeTo-Restart-";
         private const String BackupTaskPrefix = "VeldeTo-Backup-";
         private ComboBox serverBox, timeBox, backupTimeBox;
         private Label status;
@@ -171,12 +171,12 @@ namespace ValbeBex
             return serverBox.SelectedItem==null?null:serverBox.SelectedItem.ToString();
         }
 
-        private String TaskName(String name)
+        private String RestartTaskName(String name)
         {
             // Keeps only letters, digits, '-' and '_'. Example: "My Server (1)" becomes
             // "VeldeTo-Restart-MyServer1". The same name is used for the task and for the marker
             // file.
-            return TaskPrefix+new String(name.Where(c=>Char.IsLetterOrDigit(c)||c=='-'||c=='_').ToArray());
+            return RestartTaskPrefix+new String(name.Where(c=>Char.IsLetterOrDigit(c)||c=='-'||c=='_').ToArray());
         }
 
         private String BackupTaskName(String name)
@@ -228,7 +228,7 @@ namespace ValbeBex
 
             // The marker file written by EnableSchedule. Without it, the server is shown as having
             // no restart time.
-            String file=Path.Combine(AppPaths.ScheduleRoot,TaskName(name)+".txt");
+            String file=Path.Combine(AppPaths.ScheduleRoot,RestartTaskName(name)+".txt");
 
             if(!File.Exists(file))
             {
@@ -262,7 +262,7 @@ namespace ValbeBex
             String time=Convert.ToString(timeBox.SelectedItem).Replace(" Uhr","");
             String command="\""+manager+"\" --scheduled-restart \""+folder+"\"";
             ProcessStartInfo info=new ProcessStartInfo("schtasks.exe",
-                "/Create /F /SC DAILY /TN \""+TaskName(name)+"\" /TR \""+
+                "/Create /F /SC DAILY /TN \""+RestartTaskName(name)+"\" /TR \""+
                 command.Replace("\"","\\\"")+"\" /ST "+time);
             info.UseShellExecute=false;info.CreateNoWindow=true;info.RedirectStandardOutput=true;info.RedirectStandardError=true;
             using(Process process=Process.Start(info))
@@ -277,7 +277,7 @@ namespace ValbeBex
                     :"Zeitplan konnte nicht erstellt werden: "+result.Trim();
                 // The marker is written even when creation fails. In that case it holds the error
                 // text, and ShowSavedSchedule shows that text later.
-                File.WriteAllText(Path.Combine(AppPaths.ScheduleRoot,TaskName(name)+".txt"),status.Text+Environment.NewLine+command,System.Text.Encoding.UTF8);
+                File.WriteAllText(Path.Combine(AppPaths.ScheduleRoot,RestartTaskName(name)+".txt"),status.Text+Environment.NewLine+command,System.Text.Encoding.UTF8);
             }
         }
 
@@ -285,12 +285,12 @@ namespace ValbeBex
         {
             String name=SelectedName();
             if(String.IsNullOrWhiteSpace(name))return;
-            ProcessStartInfo info=new ProcessStartInfo("schtasks.exe","/Delete /F /TN \""+TaskName(name)+"\"");
+            ProcessStartInfo info=new ProcessStartInfo("schtasks.exe","/Delete /F /TN \""+RestartTaskName(name)+"\"");
             info.UseShellExecute=false;info.CreateNoWindow=true;
             // The task is deleted without checking the exit code. The marker file is then removed,
             // and a failure there is ignored, so the form always goes back to the disabled state.
             using(Process process=Process.Start(info))process.WaitForExit();
-            try{File.Delete(Path.Combine(AppPaths.ScheduleRoot,TaskName(name)+".txt"));}catch{}
+            try{File.Delete(Path.Combine(AppPaths.ScheduleRoot,RestartTaskName(name)+".txt"));}catch{}
             status.ForeColor=Color.FromArgb(255,178,45);
             status.Text="Status: deaktiviert · Gameserver: "+name+"\nEs ist keine tägliche Neustartzeit aktiv.";
         }
