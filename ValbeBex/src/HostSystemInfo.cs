@@ -83,7 +83,7 @@ namespace ValbeBex
             double ramUsed=memory.TotalPhysical-memory.AvailablePhysical,storageUsed=drive.TotalSize-drive.AvailableFreeSpace;
             // The order is fixed: CPU %, RAM used, RAM total, disk used and disk total, all in
             // bytes, for the drive that holds path.
-            return new[]{cpu,ramUsed,(double)memory.TotalPhysical,storageUsed,(double)drive.TotalSize};
+            return new[]{cpu,ramUsed,memory.TotalPhysical,storageUsed,drive.TotalSize};
         }
 
         public static String Summary()

@@ -97,8 +97,7 @@ namespace ValbeBex
                             version=Convert.ToString(firstGroupVersions[0]);
                         }
                         string buildsText=client.DownloadString((Environment.GetEnvironmentVariable("VELDETO_PAPER_API")??"https://fill.papermc.io/v3/projects/paper")+"/versions/"+Uri.EscapeDataString(version)+"/builds");
-                        object buildsObject=json.DeserializeObject(buildsText);
-                        System.Collections.IEnumerable builds=(System.Collections.IEnumerable)buildsObject;
+                        System.Collections.IEnumerable builds=(System.Collections.IEnumerable)json.DeserializeObject(buildsText);
                         string downloadUrl=null;
                         // Walks the builds in the order the API returns them and stops at the
                         // first whose channel is STABLE, ignoring case, taking the URL of its
