@@ -121,7 +121,7 @@ namespace ValbeBex
         }
 
         private static void AddLabel(Control parent,string text,int x,int y){Label l=new Label();l.Text=text;l.ForeColor=Color.FromArgb(150,165,185);l.Location=new Point(x,y);l.AutoSize=true;parent.Controls.Add(l);}
-        private TextBox AddBox(Control parent,string text,int x,int y,int width){TextBox t=new TextBox();t.Text=text;t.Location=new Point(x,y);t.Size=new Size(width,28);t.BackColor=Color.FromArgb(12,18,28);t.ForeColor=Color.White;t.BorderStyle=BorderStyle.FixedSingle;parent.Controls.Add(t);return t;}
+        private TextBox AddBox(Control parent,string text,int x,int y,int width){TextBox t=new TextBox();t.Text=text;t.Location=new Point(x,y);t.Size=new Size(width,28);t.BackColor=Background;t.ForeColor=Color.White;t.BorderStyle=BorderStyle.FixedSingle;parent.Controls.Add(t);return t;}
         private Button MakeButton(string text,int x,int y,int width){return new Button{Text=text,Location=new Point(x,y),Size=new Size(width,36),FlatStyle=FlatStyle.Flat,FlatAppearance={BorderColor=Cyan},ForeColor=Cyan,BackColor=Color.FromArgb(27,39,57)};}
         /// <summary>
         /// Drawn at the same 184x69 size as covers.ImageSize, so the list never has to scale the
@@ -368,9 +368,9 @@ namespace ValbeBex
         }
 
         /// <summary>
-        /// The checks run in order: the folder must exist, GameRemoval.IsSafeServerFolder must
-        /// accept it, and the PID recorded for it must not belong to a running process. Only then
-        /// is the user asked.
+        /// The checks run in order: the folder must exist, GameServerRemoval.IsSafeServerFolder
+        /// must accept it, and the PID recorded for it must not belong to a running process. Only
+        /// then is the user asked.
         /// </summary>
         private async System.Threading.Tasks.Task UninstallCatalogServer()
         {
