@@ -1338,21 +1338,21 @@ namespace ValbeBex
                     // The instance counts as running only when a process with that PID exists and
                     // has not exited. A lookup that throws counts as not running.
                     if (pid > 0) { try { isRunning = !Process.GetProcessById(pid).HasExited; } catch { isRunning = false; } }
-                    string executable = ""; string nets = "-"; string launchFile = Path.Combine(folder, ".manager-launch.xml");
+                    string executable = ""; string ports = "-"; string launchFile = Path.Combine(folder, ".manager-launch.xml");
                     try {
                         GameLaunchConfig launch = GameServerDashboardForm.LoadLaunchConfig(folder);
                         executable = string.IsNullOrWhiteSpace(launch.Executable) ? "nicht konfiguriert" : launch.Executable;
                         // Shows the port, the protocol and any additional ports, or `-` when no
                         // port is set. A folder counts as configured only when its launch file
                         // exists.
-                        nets = launch.Port > 0 ? launch.Port + " " + launch.Protocol + (string.IsNullOrWhiteSpace(launch.AdditionalPorts) ? "" : " · " + launch.AdditionalPorts) : "-";
+                        ports = launch.Port > 0 ? launch.Port + " " + launch.Protocol + (string.IsNullOrWhiteSpace(launch.AdditionalPorts) ? "" : " · " + launch.AdditionalPorts) : "-";
                         if (File.Exists(launchFile)) configured++;
                     } catch { executable = "Konfiguration fehlerhaft"; }
                     if (isRunning) online++;
                     ListViewItem item = new ListViewItem(Path.GetFileName(folder));
                     item.SubItems.Add(isRunning ? "ONLINE" : "OFFLINE");
                     item.SubItems.Add(isRunning ? pid.ToString() : "-");
-                    item.SubItems.Add(nets);
+                    item.SubItems.Add(ports);
                     item.SubItems.Add(executable);
                     string[] load = GetInstanceLoad(folder, pid, isRunning);
                     item.SubItems.Add(load[0]); item.SubItems.Add(load[1]); item.SubItems.Add(load[2]); item.SubItems.Add(load[3]);
